@@ -278,7 +278,7 @@ namespace GCloud.Puffer
             Task task = new Task { id = ++lastTaskId, fileIds = fileIds, needHash = needHash, restore = restore };
             foreach (uint fileId in fileIds)
             {
-                if (fileId < files.Count && File.Exists(ServerPath(files[(int)fileId])))
+                if (File.Exists(ServerPath(files[(int)fileId])))
                     task.bytesTotal += (ulong)new FileInfo(ServerPath(files[(int)fileId])).Length;
             }
             tasks.Add(task);
@@ -309,7 +309,7 @@ namespace GCloud.Puffer
                         task.bytesDone += (ulong)new FileInfo(local).Length;
                     }
                 }
-                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentOutOfRangeException)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
                     errorCode = ErrorCopy;
                     strRet = e.Message;
