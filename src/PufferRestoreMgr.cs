@@ -534,8 +534,8 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
                     batch.strRet = strRet;
                     break;
                 case PufferBatchDownloadType.PBT_FileTask:
-                    // A MaxValue file id carries no file and is not recorded.
-                    if (fileid != UInt32.MaxValue)
+                    // A MaxValue file id carries no file, and a file that succeeded is not failed; neither is recorded.
+                    if (fileid != UInt32.MaxValue && !isSuccess)
                     {
                         if (!batch.failedFileList.ContainsKey(fileid))
                         {
@@ -635,6 +635,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
         foreach (Process p in processes)
         {
             p.Kill();
+            p.Dispose();
         }
     }
 
