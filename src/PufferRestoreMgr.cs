@@ -671,10 +671,9 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
     public void BuildFileList()
     {
         LogUtils.LogNormalEvent(string.Format("{0} BuildFileList start {1}", resourceFolderName, Time.realtimeSinceStartup));
-        string outFilesTxtPath = resDirPath;
-        string fullOutFilesTxtPath = outFilesTxtPath + "/OutFiles.txt";
+        string fullOutFilesTxtPath = resDirPath + "/OutFiles.txt";
         
-        string folder = outFilesTxtPath + "/" + "bin/pc/qsgame_Data/StreamingAssets/AssetBundles/";
+        string folder = resDirPath + "/" + "bin/pc/qsgame_Data/StreamingAssets/AssetBundles/";
         if (!Directory.Exists(folder))
         {
             return;
@@ -694,7 +693,6 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
 
         FileStream fs = File.Create(fullOutFilesTxtPath);
         fs.Close();
-        string fileNameListStr = sb.ToString();
-        File.WriteAllText(fullOutFilesTxtPath, fileNameListStr);
+        File.WriteAllText(fullOutFilesTxtPath, sb.ToString());
     }
 }
