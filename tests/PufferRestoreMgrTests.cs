@@ -114,7 +114,8 @@ public class PufferRestoreMgrTests : LauncherTest
         RunFrames(Begin(restoreMgr, restoreMgr.InitPufferResourceProgress()));
 
         RunFrames(Begin(restoreMgr, restoreMgr.DownloadPufferResourceProgress()));
-        RunFrames(() => process.HasExited);
+        // The kill is a signal, so each frame also gives the process a moment to end.
+        RunFrames(() => process.WaitForExit(10));
     }
 
     [Fact]
